@@ -104,14 +104,14 @@ public sealed class AmeriabankPaymentGateway : PaymentGatewayBase, IPaymentCance
         // left out when the due time is absent or under a minute away.
         var paymentId = await api.InitPaymentAsync(
             new AmeriabankInitRequest(
-                OrderNumber: AmeriabankOrderIds.FromOrderNumber(instruction.OrderNumber),
+                OrderId: AmeriabankOrderIds.FromOrderNumber(instruction.OrderNumber),
                 Amount: AmeriabankAmounts.ToMajor(instruction.AmountMinor, currency),
                 Currency: currency,
-                ReturnUrl: instruction.ReturnUrl,
+                BackUrl: instruction.ReturnUrl,
                 Description: instruction.Description,
-                JsonParams: instruction.OrderNumber,
-                ClientId: holder,
-                SessionTimeoutSecs: AmeriabankTimeouts.FromDueAt(instruction.DueAt, _timeProvider.GetUtcNow())),
+                Opaque: instruction.OrderNumber,
+                CardHolderId: holder,
+                TimeoutSeconds: AmeriabankTimeouts.FromDueAt(instruction.DueAt, _timeProvider.GetUtcNow())),
             ct);
 
         var language = AmeriabankLanguages.ToPageLanguage(instruction.Language);
@@ -191,7 +191,7 @@ public sealed class AmeriabankPaymentGateway : PaymentGatewayBase, IPaymentCance
             throw new AmeriabankApiException(
                 AmeriabankFailureKind.Gateway,
                 $"GetPaymentDetails: gateway answered {details.ResponseCode}.",
-                code: details.ResponseCode);
+                gatewayCode: details.ResponseCode);
         }
 
         // A payment with no refunded total is treated as nothing refunded yet.

@@ -115,7 +115,7 @@ internal sealed class AmeriabankStoredCredentialService
             var actionUrl = AmeriabankPaymentPage.BuildUrl(
                 _baseUrl,
                 response.PaymentId,
-                AmeriabankLanguages.ToPageLanguage(culture: null));
+                AmeriabankLanguages.ToPageLanguage(iso6391: null));
             // No transaction id or amount is returned because nothing has settled yet.
             return new StoredChargeResult(StoredChargeOutcome.NeedsPayerAuthentication, actionUrl: actionUrl);
         }

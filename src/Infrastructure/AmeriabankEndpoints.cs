@@ -1,3 +1,5 @@
+using Renrelia.Hostpanel.Plugins.Ameriabank.Domain;
+
 namespace Renrelia.Hostpanel.Plugins.Ameriabank.Infrastructure;
 
 // The host is configuration (test/live), the path is one per operation.
