@@ -9,13 +9,13 @@ namespace Hostpanel.Sdk.Plugins.Payment;
 /// </summary>
 public static class PluginMoney
 {
-    /// <summary>ISO 4217 currencies known here: numeric code, alphabetic code and minor digits.</summary>
-    private static readonly (string Numeric, string Alpha, int Digits)[] Currencies =
+    /// <summary>ISO 4217 currencies known here: numeric code and minor digits.</summary>
+    private static readonly (string Numeric, int Digits)[] Currencies =
     [
-        ("051", "AMD", 2),
-        ("643", "RUB", 2),
-        ("840", "USD", 2),
-        ("978", "EUR", 2),
+        ("051", 2),
+        ("643", 2),
+        ("840", 2),
+        ("978", 2),
     ];
 
     /// <summary>
@@ -52,9 +52,9 @@ public static class PluginMoney
 
     private static int MinorDigits(string currency)
     {
-        foreach (var (numeric, alpha, digits) in Currencies)
+        foreach (var (numeric, digits) in Currencies)
         {
-            if (currency == numeric || string.Equals(currency, alpha, StringComparison.OrdinalIgnoreCase))
+            if (currency == numeric)
             {
                 return digits;
             }
