@@ -182,7 +182,7 @@ public sealed class AmeriabankPaymentGateway : PaymentGatewayBase, IPaymentCance
         var details = await api.GetPaymentDetailsAsync(instruction.GatewayOrderId, ct);
 
         // Only a code that is present and not "00" stops the refund; a missing code lets it go on.
-        if (details.ResponseCode is not null and not "00")
+        if (details.ResponseCode is not null and not AmeriabankResponseCodes.OperationSuccess)
         {
             _logger.LogWarning(
                 "Ameriabank {Operation} answered code {Code} before a refund",
@@ -425,7 +425,7 @@ public sealed class AmeriabankPaymentGateway : PaymentGatewayBase, IPaymentCance
         var value = GetConfig("currency");
         if (string.IsNullOrWhiteSpace(value))
         {
-            return "051";
+            return AmeriabankCurrencies.DefaultNumeric;
         }
 
         // A value ToNumeric cannot map throws rather than falling back to the default.

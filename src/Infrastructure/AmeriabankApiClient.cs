@@ -72,7 +72,7 @@ internal sealed class AmeriabankApiClient : IAmeriabankApi
         body["Amount"] = request.Amount;
         body["Currency"] = request.Currency;
         body["BackURL"] = request.BackUrl;
-        body["PaymentServiceType"] = 1;
+        body["PaymentServiceType"] = (int)AmeriabankPaymentServiceType.OneStage;
         // Optional fields are left out of the body entirely rather than sent as JSON null.
         if (request.CardHolderId is not null) body["CardHolderID"] = request.CardHolderId;
         if (request.TimeoutSeconds is { } timeout) body["Timeout"] = timeout;
@@ -87,7 +87,7 @@ internal sealed class AmeriabankApiClient : IAmeriabankApi
         // and a string "1" both pass, because GetString returns a number's raw text. A missing or
         // non-numeric code is reported as "no code".
         int? code = AmeriabankJson.GetInt(root, "ResponseCode");
-        if (code != 1)
+        if (code != AmeriabankResponseCodes.InitPaymentSuccess)
         {
             LogRefusal("api/VPOS/InitPayment", code?.ToString(CultureInfo.InvariantCulture));
             throw new AmeriabankApiException(AmeriabankFailureKind.Gateway,
@@ -134,7 +134,7 @@ internal sealed class AmeriabankApiClient : IAmeriabankApi
         // Throws only when OrderStatus is absent and a code other than "00" is present. An answer
         // with an OrderStatus is returned whatever its code, and an answer with neither field
         // comes back with both null, so callers must check them.
-        if (details.OrderStatus is null && details.ResponseCode is not null and not "00")
+        if (details.OrderStatus is null && details.ResponseCode is not null and not AmeriabankResponseCodes.OperationSuccess)
         {
             LogRefusal("api/VPOS/GetPaymentDetails", details.ResponseCode);
             throw new AmeriabankApiException(AmeriabankFailureKind.Gateway,
@@ -159,7 +159,7 @@ internal sealed class AmeriabankApiClient : IAmeriabankApi
         string? paymentId = AmeriabankJson.GetString(root, "PaymentID");
         if (paymentId is not null) return paymentId;
 
-        if (AmeriabankJson.GetString(root, "ResponseCode") == "12") return null;
+        if (AmeriabankJson.GetString(root, "ResponseCode") == AmeriabankResponseCodes.OrderNotFound) return null;
 
         ThrowUnlessApproved(root, "api/VPOS/GetPaymentId");
 
@@ -170,7 +170,7 @@ internal sealed class AmeriabankApiClient : IAmeriabankApi
     public async Task<IReadOnlyList<AmeriabankBinding>> GetBindingsAsync(CancellationToken ct)
     {
         Dictionary<string, object?> body = MerchantBody();
-        body["PaymentType"] = 6;
+        body["PaymentType"] = (int)AmeriabankPaymentType.BindingMainRest;
 
         using JsonDocument doc = await PostAsync("api/VPOS/GetBindings", body, ct).ConfigureAwait(false);
         JsonElement root = doc.RootElement;
@@ -207,7 +207,7 @@ internal sealed class AmeriabankApiClient : IAmeriabankApi
     {
         Dictionary<string, object?> body = MerchantBody();
         body["CardHolderID"] = cardHolderId;
-        body["PaymentType"] = 6;
+        body["PaymentType"] = (int)AmeriabankPaymentType.BindingMainRest;
 
         using JsonDocument doc = await PostAsync("api/VPOS/DeactivateBinding", body, ct).ConfigureAwait(false);
         ThrowUnlessApproved(doc.RootElement, "api/VPOS/DeactivateBinding");
@@ -223,7 +223,7 @@ internal sealed class AmeriabankApiClient : IAmeriabankApi
         body["OrderID"] = request.OrderId;
         body["Amount"] = request.Amount;
         body["Currency"] = request.Currency;
-        body["PaymentType"] = 6;
+        body["PaymentType"] = (int)AmeriabankPaymentType.BindingMainRest;
         if (request.BackUrl is not null) body["BackURL"] = request.BackUrl;
         string? description = SanitizeDescription(request.Description);
         if (description is not null) body["Description"] = description;
@@ -236,7 +236,7 @@ internal sealed class AmeriabankApiClient : IAmeriabankApi
 
         // This call never throws for a refusal. The code is logged and handed back for the caller
         // to judge.
-        if (code != "00") LogRefusal("api/VPOS/MakeBindingPayment", code);
+        if (code != AmeriabankResponseCodes.OperationSuccess) LogRefusal("api/VPOS/MakeBindingPayment", code);
 
         // The last value only records whether a non-blank AcsUrl was present; its content is not
         // kept.
@@ -326,7 +326,7 @@ internal sealed class AmeriabankApiClient : IAmeriabankApi
         string? code = AmeriabankJson.GetString(root, "ResponseCode");
         // Only the exact text "00" passes. A missing code throws with "no code" and a null
         // GatewayCode.
-        if (code == "00") return;
+        if (code == AmeriabankResponseCodes.OperationSuccess) return;
 
         LogRefusal(endpoint, code);
         throw new AmeriabankApiException(AmeriabankFailureKind.Gateway,
