@@ -186,7 +186,7 @@ public sealed class AmeriabankPaymentGateway : PaymentGatewayBase, IPaymentCance
         {
             _logger.LogWarning(
                 "Ameriabank {Operation} answered code {Code} before a refund",
-                "GetPaymentDetails",
+                AmeriabankOperations.GetPaymentDetails,
                 details.ResponseCode);
             throw new AmeriabankApiException(
                 AmeriabankFailureKind.Gateway,
@@ -381,10 +381,10 @@ public sealed class AmeriabankPaymentGateway : PaymentGatewayBase, IPaymentCance
         // An unset testMode means the test gateway; only an explicit false reaches the live one.
         if (!IsTestMode())
         {
-            return "https://services.ameriabank.am/VPOS";
+            return AmeriabankEndpoints.LiveBaseUrl;
         }
 
-        return "https://servicestest.ameriabank.am/VPOS";
+        return AmeriabankEndpoints.TestBaseUrl;
     }
 
     private IAmeriabankApi CreateClient()

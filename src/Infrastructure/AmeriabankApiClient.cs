@@ -80,7 +80,7 @@ internal sealed class AmeriabankApiClient : IAmeriabankApi
         if (description is not null) body["Description"] = description;
         if (!string.IsNullOrEmpty(request.Opaque)) body["Opaque"] = request.Opaque;
 
-        using JsonDocument doc = await PostAsync("api/VPOS/InitPayment", body, ct).ConfigureAwait(false);
+        using JsonDocument doc = await PostAsync(AmeriabankEndpoints.InitPayment, body, ct).ConfigureAwait(false);
         JsonElement root = doc.RootElement;
 
         // Unlike the other endpoints, success here is the integer 1, not the text "00". A number 1
@@ -89,9 +89,9 @@ internal sealed class AmeriabankApiClient : IAmeriabankApi
         int? code = AmeriabankJson.GetInt(root, "ResponseCode");
         if (code != AmeriabankResponseCodes.InitPaymentSuccess)
         {
-            LogRefusal("api/VPOS/InitPayment", code?.ToString(CultureInfo.InvariantCulture));
+            LogRefusal(AmeriabankEndpoints.InitPayment, code?.ToString(CultureInfo.InvariantCulture));
             throw new AmeriabankApiException(AmeriabankFailureKind.Gateway,
-                "api/VPOS/InitPayment" + ": gateway answered " + (code?.ToString(CultureInfo.InvariantCulture) ?? "no code") + ".",
+                AmeriabankEndpoints.InitPayment + ": gateway answered " + (code?.ToString(CultureInfo.InvariantCulture) ?? "no code") + ".",
                 code?.ToString(CultureInfo.InvariantCulture));
         }
 
@@ -99,7 +99,7 @@ internal sealed class AmeriabankApiClient : IAmeriabankApi
         // An approved answer without a PaymentID counts as a Transport fault, not a gateway
         // refusal.
         if (paymentId is null)
-            throw new AmeriabankApiException(AmeriabankFailureKind.Transport, "api/VPOS/InitPayment" + ": the answer carried no PaymentID.");
+            throw new AmeriabankApiException(AmeriabankFailureKind.Transport, AmeriabankEndpoints.InitPayment + ": the answer carried no PaymentID.");
 
         _logger.LogInformation(
             "Ameriabank payment registered: merchant OrderID {OrderId} -> gateway payment {PaymentId}",
@@ -112,7 +112,7 @@ internal sealed class AmeriabankApiClient : IAmeriabankApi
     {
         Dictionary<string, object?> body = CredentialedBody(paymentId);
 
-        using JsonDocument doc = await PostAsync("api/VPOS/GetPaymentDetails", body, ct).ConfigureAwait(false);
+        using JsonDocument doc = await PostAsync(AmeriabankEndpoints.GetPaymentDetails, body, ct).ConfigureAwait(false);
         JsonElement root = doc.RootElement;
 
         AmeriabankPaymentDetails details = new(
@@ -136,9 +136,9 @@ internal sealed class AmeriabankApiClient : IAmeriabankApi
         // comes back with both null, so callers must check them.
         if (details.OrderStatus is null && details.ResponseCode is not null and not AmeriabankResponseCodes.OperationSuccess)
         {
-            LogRefusal("api/VPOS/GetPaymentDetails", details.ResponseCode);
+            LogRefusal(AmeriabankEndpoints.GetPaymentDetails, details.ResponseCode);
             throw new AmeriabankApiException(AmeriabankFailureKind.Gateway,
-                "api/VPOS/GetPaymentDetails" + ": gateway answered " + details.ResponseCode + ".",
+                AmeriabankEndpoints.GetPaymentDetails + ": gateway answered " + details.ResponseCode + ".",
                 details.ResponseCode);
         }
 
@@ -151,7 +151,7 @@ internal sealed class AmeriabankApiClient : IAmeriabankApi
         Dictionary<string, object?> body = MerchantBody();
         body["OrderID"] = orderId;
 
-        using JsonDocument doc = await PostAsync("api/VPOS/GetPaymentId", body, ct).ConfigureAwait(false);
+        using JsonDocument doc = await PostAsync(AmeriabankEndpoints.GetPaymentId, body, ct).ConfigureAwait(false);
         JsonElement root = doc.RootElement;
 
         // The order matters. A PaymentID wins over any code. Code "12" yields null. Any other code
@@ -161,9 +161,9 @@ internal sealed class AmeriabankApiClient : IAmeriabankApi
 
         if (AmeriabankJson.GetString(root, "ResponseCode") == AmeriabankResponseCodes.OrderNotFound) return null;
 
-        ThrowUnlessApproved(root, "api/VPOS/GetPaymentId");
+        ThrowUnlessApproved(root, AmeriabankEndpoints.GetPaymentId);
 
-        throw new AmeriabankApiException(AmeriabankFailureKind.Transport, "api/VPOS/GetPaymentId" + ": the answer carried no PaymentID.");
+        throw new AmeriabankApiException(AmeriabankFailureKind.Transport, AmeriabankEndpoints.GetPaymentId + ": the answer carried no PaymentID.");
     }
 
     /// <inheritdoc />
@@ -172,10 +172,10 @@ internal sealed class AmeriabankApiClient : IAmeriabankApi
         Dictionary<string, object?> body = MerchantBody();
         body["PaymentType"] = (int)AmeriabankPaymentType.BindingMainRest;
 
-        using JsonDocument doc = await PostAsync("api/VPOS/GetBindings", body, ct).ConfigureAwait(false);
+        using JsonDocument doc = await PostAsync(AmeriabankEndpoints.GetBindings, body, ct).ConfigureAwait(false);
         JsonElement root = doc.RootElement;
 
-        ThrowUnlessApproved(root, "api/VPOS/GetBindings");
+        ThrowUnlessApproved(root, AmeriabankEndpoints.GetBindings);
 
         List<AmeriabankBinding> bindings = [];
         // A missing or non-array list gives an empty result, not an error.
@@ -209,8 +209,8 @@ internal sealed class AmeriabankApiClient : IAmeriabankApi
         body["CardHolderID"] = cardHolderId;
         body["PaymentType"] = (int)AmeriabankPaymentType.BindingMainRest;
 
-        using JsonDocument doc = await PostAsync("api/VPOS/DeactivateBinding", body, ct).ConfigureAwait(false);
-        ThrowUnlessApproved(doc.RootElement, "api/VPOS/DeactivateBinding");
+        using JsonDocument doc = await PostAsync(AmeriabankEndpoints.DeactivateBinding, body, ct).ConfigureAwait(false);
+        ThrowUnlessApproved(doc.RootElement, AmeriabankEndpoints.DeactivateBinding);
 
         _logger.LogInformation("Ameriabank card binding deactivated");
     }
@@ -229,14 +229,14 @@ internal sealed class AmeriabankApiClient : IAmeriabankApi
         if (description is not null) body["Description"] = description;
         if (!string.IsNullOrEmpty(request.Opaque)) body["Opaque"] = request.Opaque;
 
-        using JsonDocument doc = await PostAsync("api/VPOS/MakeBindingPayment", body, ct).ConfigureAwait(false);
+        using JsonDocument doc = await PostAsync(AmeriabankEndpoints.MakeBindingPayment, body, ct).ConfigureAwait(false);
         JsonElement root = doc.RootElement;
 
         string? code = AmeriabankJson.GetString(root, "ResponseCode");
 
         // This call never throws for a refusal. The code is logged and handed back for the caller
         // to judge.
-        if (code != AmeriabankResponseCodes.OperationSuccess) LogRefusal("api/VPOS/MakeBindingPayment", code);
+        if (code != AmeriabankResponseCodes.OperationSuccess) LogRefusal(AmeriabankEndpoints.MakeBindingPayment, code);
 
         // The last value only records whether a non-blank AcsUrl was present; its content is not
         // kept.
@@ -253,8 +253,8 @@ internal sealed class AmeriabankApiClient : IAmeriabankApi
         // The amount is sent as a decimal in the currency's major units.
         body["Amount"] = amount;
 
-        using JsonDocument doc = await PostAsync("api/VPOS/RefundPayment", body, ct).ConfigureAwait(false);
-        ThrowUnlessApproved(doc.RootElement, "api/VPOS/RefundPayment");
+        using JsonDocument doc = await PostAsync(AmeriabankEndpoints.RefundPayment, body, ct).ConfigureAwait(false);
+        ThrowUnlessApproved(doc.RootElement, AmeriabankEndpoints.RefundPayment);
 
         _logger.LogInformation("Ameriabank refund accepted for gateway payment {PaymentId}, amount {Amount}",
             paymentId, amount);
@@ -263,8 +263,8 @@ internal sealed class AmeriabankApiClient : IAmeriabankApi
     /// <inheritdoc />
     public async Task CancelPaymentAsync(string paymentId, CancellationToken ct)
     {
-        using JsonDocument doc = await PostAsync("api/VPOS/CancelPayment", CredentialedBody(paymentId), ct).ConfigureAwait(false);
-        ThrowUnlessApproved(doc.RootElement, "api/VPOS/CancelPayment");
+        using JsonDocument doc = await PostAsync(AmeriabankEndpoints.CancelPayment, CredentialedBody(paymentId), ct).ConfigureAwait(false);
+        ThrowUnlessApproved(doc.RootElement, AmeriabankEndpoints.CancelPayment);
 
         _logger.LogInformation("Ameriabank payment {PaymentId} cancelled", paymentId);
     }
