@@ -389,7 +389,7 @@ public sealed class AmeriabankPaymentGateway : PaymentGatewayBase, IPaymentCance
 
     private IAmeriabankApi CreateClient()
     {
-        var options = new AmeriabankClientOptions(BaseUrl(), Require("clientId"), Require("username"), Require("password"));
+        var options = new AmeriabankClientOptions(BaseUrl(), Require(AmeriabankConfigKeys.ClientId), Require(AmeriabankConfigKeys.Username), Require(AmeriabankConfigKeys.Password));
         return new AmeriabankApiClient(_http, _pluginHttp, options, _logger);
     }
 
@@ -401,7 +401,7 @@ public sealed class AmeriabankPaymentGateway : PaymentGatewayBase, IPaymentCance
     /// </remarks>
     private bool IsTestMode()
     {
-        var value = GetConfig("testMode");
+        var value = GetConfig(AmeriabankConfigKeys.TestMode);
         if (string.IsNullOrWhiteSpace(value))
         {
             return true;
@@ -411,7 +411,7 @@ public sealed class AmeriabankPaymentGateway : PaymentGatewayBase, IPaymentCance
         // throw instead of choosing a gateway.
         if (!bool.TryParse(value, out var testMode))
         {
-            throw new InvalidOperationException($"Ameriabank: '{nameof(testMode)}' must be true or false.");
+            throw new InvalidOperationException($"Ameriabank: '{AmeriabankConfigKeys.TestMode}' must be true or false.");
         }
 
         return testMode;
@@ -422,7 +422,7 @@ public sealed class AmeriabankPaymentGateway : PaymentGatewayBase, IPaymentCance
     /// </summary>
     private string Currency()
     {
-        var value = GetConfig("currency");
+        var value = GetConfig(AmeriabankConfigKeys.Currency);
         if (string.IsNullOrWhiteSpace(value))
         {
             return AmeriabankCurrencies.DefaultNumeric;
