@@ -43,10 +43,10 @@ internal sealed class AmeriabankStoredCredentialService
         ArgumentException.ThrowIfNullOrWhiteSpace(customerRef);
         // GetBindings takes no customer, so the holder match and the active flag are filtered
         // here. The ordinal comparison means ids differing only in case do not match.
-        var cardHolders = await _api.GetBindingsAsync(ct);
-        return cardHolders
-            .Where(cardHolder => cardHolder.IsActive && string.Equals(cardHolder.CardHolderId, customerRef, StringComparison.Ordinal))
-            .Select(cardHolder => AmeriabankCards.ToSavedMethod(cardHolder.CardHolderId, cardHolder.CardPan, cardHolder.ExpDate))
+        var bindings = await _api.GetBindingsAsync(ct);
+        return bindings
+            .Where(binding => binding.IsActive && string.Equals(binding.CardHolderId, customerRef, StringComparison.Ordinal))
+            .Select(binding => AmeriabankCards.ToSavedMethod(binding.CardHolderId, binding.CardPan, binding.ExpDate))
             .ToList();
     }
 
@@ -57,8 +57,8 @@ internal sealed class AmeriabankStoredCredentialService
         RequireOwnMethod(customerRef, methodRef);
         // Any active binding for the holder satisfies this, because the method ref has already
         // been proven equal to the customer ref.
-        var cardHolders = await ListMethodsAsync(customerRef, ct);
-        if (cardHolders.Count == 0)
+        var methods = await ListMethodsAsync(customerRef, ct);
+        if (methods.Count == 0)
         {
             throw new InvalidOperationException("The card holder has no active card binding.");
         }

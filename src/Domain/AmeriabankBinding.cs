@@ -1,6 +1,6 @@
 namespace Renrelia.Hostpanel.Plugins.Ameriabank.Domain;
 
 /// <summary>
-/// The H2H payload for binding a card to a cardholder platform entry.
+/// One card binding as Ameriabank's <c>GetBindings</c> lists it.
 /// </summary>
 internal sealed record AmeriabankBinding(string CardHolderId, string CardPan, string ExpDate, bool IsActive);
